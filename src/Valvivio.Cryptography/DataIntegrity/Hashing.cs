@@ -14,7 +14,7 @@ namespace Valvivio.Cryptography.DataIntegrity
         public static string GenerateSalt(int saltSize)
         {
             RNGCryptoServiceProvider prng = new RNGCryptoServiceProvider();
-            byte[] salt = new byte[saltSize - 1];
+            byte[] salt = new byte[saltSize];
             prng.GetBytes(salt);
             return Convert.ToBase64String(salt);
         }
