@@ -8,55 +8,47 @@ namespace System.Security.Cryptography
     {
         private readonly Dictionary<string, CngProperty> properties = new Dictionary<string, CngProperty>();
 
-        private CngKey(string keyName, AsymmetricAlgorithm algorithm)
+        private CngKey(string keyName)
         {
             KeyName = keyName;
-            Algorithm = algorithm;
         }
 
         public string KeyName { get; }
 
-        internal AsymmetricAlgorithm Algorithm { get; }
+        internal AsymmetricAlgorithm Algorithm { get; private set; }
 
         public static CngKey Create(CngAlgorithm algorithm, string keyName, CngKeyCreationParameters creationParameters)
         {
-            var given = new Dictionary<string, CngProperty>();
+            CngKey key = new CngKey(keyName);
             foreach (CngProperty property in creationParameters.Parameters)
             {
-                given[property.Name] = property;
+                key.SetProperty(property);
             }
+            CngKeyUsages usage = creationParameters.KeyUsage.GetValueOrDefault(CngKeyUsages.AllUsages);
+            key.SetProperty(new CngProperty("Key Usage", BitConverter.GetBytes((int)usage), CngPropertyOptions.None));
+            key.SetProperty(new CngProperty("Security Descr", Text.Encoding.UTF8.GetBytes("D:"), CngPropertyOptions.None));
 
-            AsymmetricAlgorithm key;
             if (algorithm == CngAlgorithm.ECDsaP256)
             {
-                key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+                key.Algorithm = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             }
             else if (algorithm == CngAlgorithm.ECDsaP384)
             {
-                key = ECDsa.Create(ECCurve.NamedCurves.nistP384);
+                key.Algorithm = ECDsa.Create(ECCurve.NamedCurves.nistP384);
             }
             else if (algorithm == CngAlgorithm.ECDsaP521)
             {
-                key = ECDsa.Create(ECCurve.NamedCurves.nistP521);
+                key.Algorithm = ECDsa.Create(ECCurve.NamedCurves.nistP521);
             }
             else if (algorithm == CngAlgorithm.Rsa)
             {
-                key = RSA.Create(BitConverter.ToInt32(given["Length"].GetValue(), 0));
+                key.Algorithm = RSA.Create(BitConverter.ToInt32(key.GetProperty("Length", CngPropertyOptions.None).GetValue(), 0));
             }
             else
             {
                 throw new NotSupportedException("The stand-in CngKey does not make " + algorithm.Algorithm + " keys.");
             }
-
-            CngKey cngKey = new CngKey(keyName, key);
-            foreach (CngProperty property in given.Values)
-            {
-                cngKey.SetProperty(property);
-            }
-            CngKeyUsages usage = creationParameters.KeyUsage.GetValueOrDefault(CngKeyUsages.AllUsages);
-            cngKey.SetProperty(new CngProperty("Key Usage", BitConverter.GetBytes((int)usage), CngPropertyOptions.None));
-            cngKey.SetProperty(new CngProperty("Security Descr", Text.Encoding.UTF8.GetBytes("D:"), CngPropertyOptions.None));
-            return cngKey;
+            return key;
         }
 
         public CngProperty GetProperty(string name, CngPropertyOptions options)
