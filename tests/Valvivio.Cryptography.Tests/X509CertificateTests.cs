@@ -76,8 +76,9 @@ namespace Valvivio.Cryptography.Tests
         [Fact]
         public void ImportFindsTheExportedCertificateByNameOrFindType()
         {
-            X509Certificate2 certificate = X509Certificate.CreateEndEntityCertificate(X509Certificate.CreateRootCertificate(), Subject);
-            X509Certificate.Export(X509Certificate.CreateRootCertificate());
+            X509Certificate2 root = X509Certificate.CreateRootCertificate();
+            X509Certificate2 certificate = X509Certificate.CreateEndEntityCertificate(root, Subject);
+            X509Certificate.Export(root);
             X509Certificate.Export(certificate);
             try
             {
