@@ -74,6 +74,12 @@ namespace System.Security.Cryptography
             return Algorithm.ExportPkcs8PrivateKey();
         }
 
+        public void Delete()
+        {
+            // Nothing is stored outside memory: deleting the key only releases it.
+            Dispose();
+        }
+
         public void Dispose()
         {
             // The key lives in memory: the ECDsaCng or RSACng made from it keep using it, as their own handle does on Windows.

@@ -19,7 +19,7 @@ namespace Valvivio.Cryptography.Tests
         }
 
         [Fact]
-        public void DecryptOfDamagedDataGivesEmptyTextAndWarns()
+        public void DecryptOfDamagedDataGivesNullAndWarns()
         {
             using (AesCng aes = new AesCng())
             {
@@ -28,7 +28,7 @@ namespace Valvivio.Cryptography.Tests
 
                 string warnings = Warnings.Capture(() => plaintext = AES.Decrypt(aes, damaged));
 
-                Assert.Equal(string.Empty, plaintext);
+                Assert.Null(plaintext);
                 Assert.Contains(Warnings.Warning, warnings);
             }
         }

@@ -54,7 +54,7 @@ namespace Valvivio.Cryptography.Tests
 
         [Theory]
         [InlineData(KeyEstablishment.ECDsa.KeyUsage.CertifiateAuthority, CngKeyUsages.Signing)]
-        [InlineData(KeyEstablishment.ECDsa.KeyUsage.EndEntity, CngKeyUsages.Decryption | CngKeyUsages.KeyAgreement)]
+        [InlineData(KeyEstablishment.ECDsa.KeyUsage.EndEntity, CngKeyUsages.Signing | CngKeyUsages.Decryption | CngKeyUsages.KeyAgreement)]
         [InlineData(KeyEstablishment.ECDsa.KeyUsage.Unknown, CngKeyUsages.AllUsages)]
         public void CreateKeyTakesTheKeyUsageFromTheUsage(KeyEstablishment.ECDsa.KeyUsage usage, CngKeyUsages expected)
         {

@@ -43,14 +43,14 @@ namespace Valvivio.Cryptography.Tests
         }
 
         [Fact]
-        public async Task DecryptExchangeKeyOfUndecodableDataGivesZeroKeyAndWarns()
+        public async Task DecryptExchangeKeyOfUndecodableDataGivesNullAndWarns()
         {
             var certificate = await X509Certificate.CreateRSACertificateAsync(X509Certificate.CreateRootCertificate(), "CN=exchange.valvivio.test", SecurityStrength.ComparableTo112Bits);
             byte[] aesKey = null;
 
             string warnings = Warnings.Capture(() => aesKey = DecryptExchangeKey(certificate, "not Base64!"));
 
-            Assert.Equal(new byte[32], aesKey);
+            Assert.Null(aesKey);
             Assert.Contains(Warnings.Warning, warnings);
         }
     }

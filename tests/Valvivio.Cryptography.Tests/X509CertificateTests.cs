@@ -134,6 +134,10 @@ namespace Valvivio.Cryptography.Tests
             X509Certificate.Export(certificate);
             Assert.True(X509Certificate.RemoveFromStore(certificate.Thumbprint, X509FindType.FindByThumbprint));
             Assert.Null(X509Certificate.Import(Subject));
+            Assert.False(X509Certificate.RemoveFromStore("store.valvivio.test"));
+
+            Assert.True(X509Certificate.RemoveFromStore(root));
+            Assert.Null(X509Certificate.Import(root.Subject, StoreName.Root));
         }
 
         [Fact]

@@ -315,7 +315,7 @@ namespace Valvivio.Cryptography.Certificates
             bool isSuccess = false;
             try
             {
-                using (X509Store store = new X509Store(StoreLocation.LocalMachine))
+                using (X509Store store = new X509Store(certificate.Issuer == certificate.Subject ? StoreName.Root : StoreName.My, StoreLocation.LocalMachine))
                 {
                     store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
                     store.Remove(certificate);
@@ -368,9 +368,9 @@ namespace Valvivio.Cryptography.Certificates
                     if (certificate != null)
                     {
                         store.Remove(certificate);
+                        isSuccess = true;
                     }
                 }
-                isSuccess = true;
             }
             catch (Exception ex)
             {

@@ -48,7 +48,7 @@ namespace Valvivio.Cryptography.DataPrivacy
         /// <returns>Decrypted string</returns>
         public static string Decrypt(AesCng aesCng, byte[] input)
         {
-            string plaintext = string.Empty;
+            string plaintext = null;
             ICryptoTransform decrypt = aesCng.CreateDecryptor();
 
             try

@@ -65,7 +65,7 @@ namespace Valvivio.Cryptography.KeyEstablishment
                     parameters.KeyUsage = CngKeyUsages.Signing;
                     break;
                 case KeyUsage.EndEntity:
-                    parameters.KeyUsage = CngKeyUsages.Decryption | CngKeyUsages.KeyAgreement;
+                    parameters.KeyUsage = CngKeyUsages.Signing | CngKeyUsages.Decryption | CngKeyUsages.KeyAgreement;
                     break;
                 default:
                     parameters.KeyUsage = CngKeyUsages.AllUsages;

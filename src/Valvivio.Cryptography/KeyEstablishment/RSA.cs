@@ -90,6 +90,7 @@ namespace Valvivio.Cryptography.KeyEstablishment
                 using (RSACng key = RSA.CreateKeyPair(strength))
                 {
                     keyBytes = await Task.Run(() => key.Key.Export(CngKeyBlobFormat.Pkcs8PrivateBlob));
+                    key.Key.Delete();
                 }
             }
             catch (Exception ex)
@@ -130,7 +131,7 @@ namespace Valvivio.Cryptography.KeyEstablishment
         /// <returns>byte[] [32]</returns>
         public static byte[] DecryptExchangeKey(X509Certificate2 certificate, string data)
         {
-            byte[] aesKey = new byte[32];
+            byte[] aesKey = null;
 
             try
             {
