@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security.Principal;
 
 namespace Valvivio.Cryptography
 {
@@ -12,10 +11,10 @@ namespace Valvivio.Cryptography
 
         private static void WriteEntry(string message, EventLogEntryType type)
         {
-            using (System.Diagnostics.EventLog log = new System.Diagnostics.EventLog())
+            using (EventLog log = new EventLog())
             {
                 log.Source = "Application Error";
-                log.WriteEntry(message, System.Diagnostics.EventLogEntryType.Warning);
+                log.WriteEntry(message, type);
             }
         }
     }
