@@ -54,7 +54,7 @@ namespace Valvivio.Cryptography
 
         internal static SecurityIdentifier GetLogonUserSID()
         {
-            System.Security.Principal.WindowsIdentity cuser = System.Security.Principal.WindowsIdentity.GetCurrent();
+            WindowsIdentity cuser = WindowsIdentity.GetCurrent();
             return cuser.User;
         }
     }

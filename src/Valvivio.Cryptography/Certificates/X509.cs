@@ -114,7 +114,7 @@ namespace Valvivio.Cryptography.Certificates
 
             var signatureGenerator = X509SignatureGenerator.CreateForECDsa(caCertificate.GetECDsaPrivateKey());
 
-            X509Certificate2 tempCertificate = await Task<X509Certificate2>.Run(() => certReq.Create(caCertificate.SubjectName, signatureGenerator, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddYears(expirationYears), serialNumberBytes));
+            X509Certificate2 tempCertificate = await Task.Run(() => certReq.Create(caCertificate.SubjectName, signatureGenerator, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddYears(expirationYears), serialNumberBytes));
 
             return tempCertificate.CopyWithPrivateKey(certKey);
         }

@@ -65,7 +65,7 @@ namespace Valvivio.Cryptography.KeyEstablishment
             {
                 using (CngKey key = RSA.CreateKey(strength))
                 {
-                    keyPair = new System.Security.Cryptography.RSACng(key);
+                    keyPair = new RSACng(key);
                 }
             }
             catch (Exception ex)
